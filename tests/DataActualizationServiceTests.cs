@@ -10,6 +10,9 @@ namespace Talneren.DemoData.Tests
 {
     public class DataActualizationServiceTests : IDisposable
     {
+        private const string BonusesQuery =
+            "SELECT MovementOperationId, StartDate, FinishDate, ExpenseDate FROM SmrBonusMovement ORDER BY Id";
+
         private readonly string _path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
         private readonly SqliteConnection _connection;
         private readonly List<object[]> _bonusesBefore;
@@ -24,7 +27,7 @@ namespace Talneren.DemoData.Tests
             {
                 command.ExecuteNonQuery();
             }
-            _bonusesBefore = Rows("SELECT MovementOperationId, StartDate, FinishDate, ExpenseDate FROM SmrBonusMovement ORDER BY Id");
+            _bonusesBefore = Rows(BonusesQuery);
             _before = DateTime.Now;
             new DataActualizationService(new UserConnection("Data Source=" + _path)).Start();
             _after = DateTime.Now;
@@ -62,7 +65,7 @@ namespace Talneren.DemoData.Tests
         [Fact]
         public void BonusMovements_ExpenseGetsExpenseDate_OthersGetPeriod()
         {
-            List<object[]> after = Rows("SELECT MovementOperationId, StartDate, FinishDate, ExpenseDate FROM SmrBonusMovement ORDER BY Id");
+            List<object[]> after = Rows(BonusesQuery);
             Assert.Equal(2, after.Count);
             object[] expense = after[0], charge = after[1];
             Assert.Equal("3fd051ee-101b-4b01-834c-517999bab26d", expense[0]);

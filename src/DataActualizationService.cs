@@ -124,7 +124,7 @@ namespace Talneren.DemoData.DataActualization
         {
             // For a one-year span, x is 365 or 366 depending on whether the span crosses 29
             // February.
-            int x = (int)(end - start).Days;
+            int x = (end - start).Days;
             return start.AddDays(_random.Next(x));
         }
 

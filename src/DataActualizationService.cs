@@ -115,17 +115,17 @@ namespace Talneren.DemoData.DataActualization
         }
 
         /// <summary>
-        /// The offset comes from Random.Next(x), which returns 0..x-1, so the result is never later
-        /// than one day before end. It keeps the time of day of start. For example, for -182..0
-        /// days, x is 182 and the result falls between 182 days and 1 day before now. If x is 0,
-        /// the result is start.
+        /// The offset comes from Random.Next(days), which returns 0..days-1, so the result is never
+        /// later than one day before end. It keeps the time of day of start. For example, for a span
+        /// of -182..0 days, days is 182 and the result falls between 182 days and 1 day before now.
+        /// If days is 0, the result is start.
         /// </summary>
         private DateTime GenerateDate(DateTime start, DateTime end)
         {
-            // For a one-year span, x is 365 or 366 depending on whether the span crosses 29
+            // For a one-year span, days is 365 or 366 depending on whether the span crosses 29
             // February.
-            int x = (end - start).Days;
-            return start.AddDays(_random.Next(x));
+            int days = (end - start).Days;
+            return start.AddDays(_random.Next(days));
         }
 
         private void UpdateBonuses()
